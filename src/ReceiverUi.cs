@@ -150,7 +150,8 @@ internal sealed class ReceiverUi
         settings.FormClosing += (_, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; settings.Hide(); } };
         _settingsForm = settings;
     }
-    void OpenSettings() { if (_settingsForm is not null) _settingsForm.ShowDialog(_form); }
+    // Mono leaves the owner disabled when a modal dialog ends by Hide, so it is enabled again here.
+    void OpenSettings() { if (_settingsForm is not null) { _settingsForm.ShowDialog(_form); _form.Enabled = true; } }
 
     static TabPage ConnectionTab(TextBox host, NumericUpDown tcp, NumericUpDown api, TextBox name)
     {
