@@ -64,8 +64,11 @@ internal sealed class MainForm : Form {
         if (_settings.AutoUpdates) _ = CheckUpdatesAsync();
     }
 
+    /// <summary>
+    /// The window is never shown, so it has no taskbar button. ShowInTaskbar stays as it is:
+    /// changing it recreates the handle, which under Mono maps the window.
+    /// </summary>
     internal void StartInTray() {
-        ShowInTaskbar = false;
         _trayIcon.Visible = true;
     }
 
@@ -102,7 +105,9 @@ internal sealed class MainForm : Form {
         SetUpdateStatus(message);
         if (downloadedExe is null) return;
         UpdateManager.StartUpdate(downloadedExe);
-        Application.Exit();
+        // Application.Exit does not end Mono's message loop while the settings dialog runs modally.
+        _trayIcon.Dispose();
+        Environment.Exit(0);
     }
 
     private ReceiverSettings LoadSettings() {

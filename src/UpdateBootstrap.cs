@@ -11,8 +11,10 @@ internal static class UpdateBootstrap {
         if (args.Length < 3 || !string.Equals(args[0], "--apply-update", StringComparison.OrdinalIgnoreCase)) return false;
         string target = args[1];
         try {
-            // The old copy must be gone before its exe can be overwritten.
-            Process.GetProcessById(int.Parse(args[2])).WaitForExit();
+            // The old copy must be gone before its exe can be overwritten. Under Mono WaitForExit
+            // returns at once for a process that is not our child; HasExited tells the truth.
+            Process oldCopy = Process.GetProcessById(int.Parse(args[2]));
+            while (!oldCopy.HasExited) Thread.Sleep(200);
         } catch (ArgumentException) {
             // It has already exited.
         }
