@@ -52,7 +52,7 @@ internal sealed class MainForm : Form {
             _trayIcon.Visible = true;
             Hide();
         };
-        FormClosed += (_, _) => _trayIcon.Dispose();
+        Disposed += (_, _) => _trayIcon.Dispose();
     }
 
     /// <summary>
