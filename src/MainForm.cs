@@ -8,7 +8,7 @@ using ScanRepeater.Installation;
 namespace ScanRepeater.Receiver;
 
 internal sealed class MainForm : Form {
-    public const int DefaultTcpPort = 5700;
+    private const int DefaultTcpPort = 5700;
     private const int RetrySeconds = 5;
 
     private readonly TextBox _serverHost = new(), _channel = new(), _clientName = new(), _password = new() { UseSystemPasswordChar = true }, _updateUrl = new();
@@ -44,7 +44,7 @@ internal sealed class MainForm : Form {
             _connectionStatus, _lastScan, _dashboardUpdateStatus, _settingsUpdateStatus, _log, ConnectAsync, DisconnectAsync, CheckUpdatesAsync);
         var menu = new ContextMenuStrip();
         menu.Items.Add("Открыть", null, (_, _) => OpenWindow());
-        menu.Items.Add("Выход", null, (_, _) => Application.Exit());
+        menu.Items.Add("Выход", null, (_, _) => Close());
         _trayIcon = new NotifyIcon { Icon = Icon, Text = "Scan Repeater Receiver", ContextMenuStrip = menu };
         _trayIcon.DoubleClick += (_, _) => OpenWindow();
         Resize += (_, _) => {

@@ -18,7 +18,7 @@ internal static class SelfInstaller {
         if (args.Contains("--install", StringComparer.OrdinalIgnoreCase)) {
             Directory.CreateDirectory(InstallDirectory);
             foreach (string file in Directory.GetFiles(Path.GetDirectoryName(ExePath)!))
-                if (file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".config", StringComparison.OrdinalIgnoreCase))
+                if (new[] { ".exe", ".dll", ".config" }.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase))
                     File.Copy(file, Path.Combine(InstallDirectory, Path.GetFileName(file)), overwrite: true);
             SetStartWithWindows(true, Path.Combine(InstallDirectory, Path.GetFileName(ExePath)));
             return true;
