@@ -110,8 +110,7 @@ public sealed class MainFormTests : TempDataTest {
         File.WriteAllText(Path.Combine(UserDataLayout.DataDirectory, "receiver-settings.json"), settings);
         var form = new MainForm();
         _ = form.Handle;
-        // The form's awaits come back to this thread, as they do to the program's UI thread.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SynchronizationContext.SetSynchronizationContext(new PumpedContext());
         return form;
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
@@ -23,12 +24,13 @@ public abstract class TempDataTest : IDisposable {
     public virtual void Dispose() => Directory.Delete(DataHome, recursive: true);
 
     /// <summary>
-    /// Runs the message loop, so that the form's awaits go on, until done says so.
+    /// Runs the message loop and what the form's awaits posted, until done says so.
     /// </summary>
     protected static void Pump(Func<bool> done, int seconds = 10) {
         var stopwatch = Stopwatch.StartNew();
         while (!done()) {
             Assert.True(stopwatch.Elapsed.TotalSeconds < seconds, "timed out");
+            (SynchronizationContext.Current as PumpedContext)?.RunPosted();
             Application.DoEvents();
             Thread.Sleep(20);
         }
@@ -37,6 +39,21 @@ public abstract class TempDataTest : IDisposable {
     protected static void Wait(double seconds) {
         var stopwatch = Stopwatch.StartNew();
         Pump(() => stopwatch.Elapsed.TotalSeconds >= seconds, (int)seconds + 5);
+    }
+
+    /// <summary>
+    /// Brings the form's awaits back to the test's thread, as they come back to the program's UI
+    /// thread. Mono's WindowsFormsSynchronizationContext would post them to whichever thread made
+    /// the first one, which may be an earlier test's.
+    /// </summary>
+    protected sealed class PumpedContext : SynchronizationContext {
+        private readonly ConcurrentQueue<Action> _posted = new();
+
+        public override void Post(SendOrPostCallback callback, object? state) => _posted.Enqueue(() => callback(state));
+
+        public void RunPosted() {
+            while (_posted.TryDequeue(out Action? action)) action();
+        }
     }
 
     protected static T Field<T>(object owner, string name) =>
