@@ -51,7 +51,7 @@ public sealed class MainFormTests : TempDataTest {
         TextBox focused = Find<TextBox>(form, t => t.Text == "kassa");
         focused.Clear();
         focused.Focus();
-        Pump(() => server.IsCompleted);
+        Complete(server);
         WireMessage[] received = await server;
         using var sha = SHA256.Create();
         string fingerprint = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes("pw")).Select(b => b.ToString("x2")));
@@ -80,12 +80,12 @@ public sealed class MainFormTests : TempDataTest {
             await again.Send(new WireMessage { Type = "error", Error = "неверный пароль" });
         });
         form.StartRuntime();
-        Pump(() => server.IsCompleted, 20);
+        Complete(server, 20);
         Pump(() => Field<Label>(form, "_connectionStatus").Text == "Ошибка сервера: неверный пароль");
         Assert.Contains(Field<ListBox>(form, "_log").Items.Cast<string>(), line => line.Contains("Нет соединения (сервер закрыл соединение)"));
         Wait(6);
         Assert.False(_server.Pending());
-        Pump(() => form.DisconnectAsync().IsCompleted);
+        Complete(form.DisconnectAsync());
         Assert.Equal("Отключено", Field<Label>(form, "_connectionStatus").Text);
     }
 
@@ -94,12 +94,12 @@ public sealed class MainFormTests : TempDataTest {
         using MainForm form = NewForm($"{{\"Host\":\"127.0.0.1\",\"TcpPort\":{Port}}}");
         CheckBox startWithWindows = Field<CheckBox>(form, "_startWindows");
         startWithWindows.Checked = true;
-        Pump(() => form.ConnectAsync().IsCompleted);
+        Complete(form.ConnectAsync());
         Assert.Equal("Укажите сервер и канал", Field<Label>(form, "_connectionStatus").Text);
         Assert.Equal($"\"{SelfInstaller.ExePath}\" --startup", StartEntry());
         Assert.Contains("\"StartWithWindows\": true", File.ReadAllText(Path.Combine(UserDataLayout.DataDirectory, "receiver-settings.json")));
         startWithWindows.Checked = false;
-        Pump(() => form.ConnectAsync().IsCompleted);
+        Complete(form.ConnectAsync());
         Assert.Null(StartEntry());
         Wait(0.5);
         Assert.False(_server.Pending());

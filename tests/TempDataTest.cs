@@ -36,6 +36,11 @@ public abstract class TempDataTest : IDisposable {
         }
     }
 
+    /// <summary>
+    /// Runs the message loop until the task, started once, is done.
+    /// </summary>
+    protected static void Complete(Task task, int seconds = 10) => Pump(() => task.IsCompleted, seconds);
+
     protected static void Wait(double seconds) {
         var stopwatch = Stopwatch.StartNew();
         Pump(() => stopwatch.Elapsed.TotalSeconds >= seconds, (int)seconds + 5);
