@@ -16,13 +16,13 @@ internal sealed class ReceiverUi
     static readonly Color Muted = Color.FromArgb(100, 100, 100);
     ReceiverUi(Form form) => _form = form;
 
-    internal static ReceiverUi Build(Form form, TextBox serverHost, NumericUpDown tcpPort, NumericUpDown apiPort, TextBox channel, TextBox clientName, TextBox pairingKey, TextBox updateUrl, CheckBox autoUpdates, CheckBox startWindows, CheckBox minimizeTray, CheckBox inputEnabled, Label connectionStatus, Label lastScan, Label dashboardUpdateStatus, Label settingsUpdateStatus, ListBox log, Func<Task> connect, Func<Task> disconnect, Func<Task> checkUpdates)
+    internal static ReceiverUi Build(Form form, TextBox serverHost, NumericUpDown tcpPort, NumericUpDown apiPort, TextBox channel, TextBox clientName, TextBox password, TextBox updateUrl, CheckBox autoUpdates, CheckBox startWindows, CheckBox minimizeTray, CheckBox inputEnabled, Label connectionStatus, Label lastScan, Label dashboardUpdateStatus, Label settingsUpdateStatus, ListBox log, Func<Task> connect, Func<Task> disconnect, Func<Task> checkUpdates)
     {
         var ui = new ReceiverUi(form);
         // The icon must be set before BuildMain and BuildSettings, because both copy _form.Icon
         // into the picture and the settings dialog.
         ui.ConfigureWindow();
-        ui.BuildMain(channel, pairingKey, connectionStatus, connect, disconnect);
+        ui.BuildMain(channel, password, connectionStatus, connect, disconnect);
         // The connect callback is passed in as the settings "save" action, so the Save button in
         // the dialog runs connect.
         ui.BuildSettings(serverHost, tcpPort, apiPort, clientName, updateUrl, autoUpdates, startWindows, minimizeTray, inputEnabled, lastScan, settingsUpdateStatus, log, connect, checkUpdates);
